@@ -73,7 +73,7 @@ namespace talnoNor
             else if (request.Action == PluginAction.PdfSignerOpen)
             {
                 request.Canceled = true;
-                _frmSplash.CloseSplash();
+                _frmSplash?.CloseSplash();
                 SignPdfSimPKI(socket, request);
             }
             else if (request.Action == PluginAction.Export_Pdf_Sign)
@@ -118,7 +118,7 @@ namespace talnoNor
             { 
                 request.Canceled = true;
 
-                _frmSplash.CloseSplash();
+                _frmSplash?.CloseSplash();
             }
             else if (request.Action == PluginAction.DeleteTmpFolder)
             {
