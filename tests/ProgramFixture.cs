@@ -45,6 +45,16 @@ namespace talnoNor.Tests
             Context = context ?? throw error;
         }
 
+        // Waits up to ten seconds for what the program does on its UI thread.
+        public static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
         public T Field<T>(string name)
         {
             return (T)typeof(MyApplicationContext).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Context);
