@@ -3,7 +3,6 @@
  * run on this machine): only the members that talnoNor calls, with the interop's names and shapes.
  * LibreOffice does the work through Soffice.
  */
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
@@ -11,14 +10,15 @@ namespace Microsoft.Office.Interop.Excel
 {
     public enum XlFixedFormatType
     {
-        xlTypePDF = 0,
-        xlTypeXPS = 1
+        xlTypePDF = 0
     }
 
     public delegate void AppEvents_WorkbookBeforeCloseEventHandler(Workbook Wb, ref bool Cancel);
 
     public class Application
     {
+        internal readonly Interop.Soffice.Windows Windows = new Interop.Soffice.Windows();
+
         public bool Visible { get; set; }
 
         public Workbooks Workbooks { get; }
@@ -32,10 +32,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Quit()
         {
-            foreach (Workbook workbook in Workbooks.Opened.ToArray())
-            {
-                workbook.Close();
-            }
+            Windows.QuitAll();
         }
 
         internal void RaiseWorkbookBeforeClose(Workbook workbook)
@@ -48,8 +45,6 @@ namespace Microsoft.Office.Interop.Excel
     public class Workbooks
     {
         private readonly Application _application;
-
-        internal readonly List<Workbook> Opened = new List<Workbook>();
 
         internal Workbooks(Application application)
         {
@@ -68,12 +63,7 @@ namespace Microsoft.Office.Interop.Excel
                 {
                     options += " \"--infilter=Text - txt - csv (StarCalc):44,34,76,1\"";
                 }
-                Opened.Add(workbook);
-                workbook.Window = Interop.Soffice.Show(Filename, options, () =>
-                {
-                    Opened.Remove(workbook);
-                    _application.RaiseWorkbookBeforeClose(workbook);
-                });
+                workbook.Window = _application.Windows.Show(Filename, options, () => _application.RaiseWorkbookBeforeClose(workbook));
             }
             return workbook;
         }

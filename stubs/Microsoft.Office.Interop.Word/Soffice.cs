@@ -3,6 +3,7 @@
  * work is handed on to LibreOffice's soffice from Debian's packages. Both stand-ins compile this file.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
@@ -42,19 +43,40 @@ namespace Microsoft.Office.Interop
             }
         }
 
-        // Shows the file in a LibreOffice window on a profile of its own; onExit runs when that
-        // LibreOffice quits.
-        public static Process Show(string file, string options, Action onExit)
+        // The LibreOffice windows of one application object, each on a profile of its own.
+        public class Windows
         {
-            string profile = Path.Combine(Path.GetTempPath(), "office-stub-view-" + Guid.NewGuid().ToString("N"));
-            Process process = Start(profile, $"--nologo --norestore {options} \"{LinuxPath(file)}\"", false);
-            process.EnableRaisingEvents = true;
-            process.Exited += (sender, e) =>
+            private readonly List<Process> _open = new List<Process>();
+
+            // Shows the file; onClose runs when that LibreOffice quits.
+            public Process Show(string file, string options, Action onClose)
             {
-                onExit();
-                Directory.Delete(profile, true);
-            };
-            return process;
+                string profile = Path.Combine(Path.GetTempPath(), "office-stub-view-" + Guid.NewGuid().ToString("N"));
+                Process process = Start(profile, $"--nologo --norestore {options} \"{LinuxPath(file)}\"", false);
+                lock (_open)
+                {
+                    _open.Add(process);
+                }
+                process.EnableRaisingEvents = true;
+                process.Exited += (sender, e) =>
+                {
+                    lock (_open)
+                    {
+                        _open.Remove(process);
+                    }
+                    onClose();
+                    Directory.Delete(profile, true);
+                };
+                return process;
+            }
+
+            public void QuitAll()
+            {
+                lock (_open)
+                {
+                    _open.ForEach(Quit);
+                }
+            }
         }
 
         // Asks a LibreOffice that Show started to quit; its launcher hands the signal on.

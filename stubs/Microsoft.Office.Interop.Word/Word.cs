@@ -3,28 +3,26 @@
  * run on this machine): only the members that talnoNor calls, with the interop's names and shapes.
  * LibreOffice does the work through Soffice.
  */
-using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace Microsoft.Office.Interop.Word
 {
     public enum WdExportFormat
     {
-        wdExportFormatPDF = 17,
-        wdExportFormatXPS = 18
+        wdExportFormatPDF = 17
     }
 
     public enum WdSaveOptions
     {
-        wdDoNotSaveChanges = 0,
-        wdPromptToSaveChanges = -2,
-        wdSaveChanges = -1
+        wdDoNotSaveChanges = 0
     }
 
     public delegate void ApplicationEvents4_DocumentBeforeCloseEventHandler(Document Doc, ref bool Cancel);
 
     public class Application
     {
+        internal readonly Interop.Soffice.Windows Windows = new Interop.Soffice.Windows();
+
         public bool Visible { get; set; }
 
         public Documents Documents { get; }
@@ -38,10 +36,7 @@ namespace Microsoft.Office.Interop.Word
 
         public void Quit()
         {
-            foreach (Document document in Documents.Opened.ToArray())
-            {
-                document.Close();
-            }
+            Windows.QuitAll();
         }
 
         internal void RaiseDocumentBeforeClose(Document document)
@@ -55,8 +50,6 @@ namespace Microsoft.Office.Interop.Word
     {
         private readonly Application _application;
 
-        internal readonly List<Document> Opened = new List<Document>();
-
         internal Documents(Application application)
         {
             _application = application;
@@ -68,12 +61,7 @@ namespace Microsoft.Office.Interop.Word
             Document document = new Document((string)FileName);
             if (_application.Visible)
             {
-                Opened.Add(document);
-                document.Window = Interop.Soffice.Show(document.FullName, true.Equals(ReadOnly) ? "--view" : "", () =>
-                {
-                    Opened.Remove(document);
-                    _application.RaiseDocumentBeforeClose(document);
-                });
+                document.Window = _application.Windows.Show(document.FullName, true.Equals(ReadOnly) ? "--view" : "", () => _application.RaiseDocumentBeforeClose(document));
             }
             return document;
         }
