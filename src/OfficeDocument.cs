@@ -1,7 +1,7 @@
 /*
  * Abstract base for an office file kept on local disk. Subclasses supply Init, Open, Close and
  * ExportPdf, and the base handles content, PDF reading and change tracking. WriteContent must run
- * first, because it creates the file and records the MD5 of the base64 text it received. GetInfo
+ * first, because it creates the file and records the MD5 of the content's base64 text. GetInfo
  * later compares that stored hash with a fresh one. ExportPdfContent chains write, init, export
  * and read, and always closes the document afterwards.
  */
@@ -66,9 +66,11 @@ namespace talnoNor
         public void WriteContent(string base64)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(this.DocPath));
-            File.WriteAllBytes(this.DocPath, Convert.FromBase64String(base64));
-            // The hash is taken over the base64 text, not the raw bytes.
-            this.WriteInitDocMd5(base64);
+            byte[] content = Convert.FromBase64String(base64);
+            File.WriteAllBytes(this.DocPath, content);
+            // The hash is taken over the content's base64 text, not the raw bytes, re-encoded the
+            // way GetDocMD5 encodes the file, so whitespace in the received text does not count.
+            this.WriteInitDocMd5(Convert.ToBase64String(content));
         }
 
         public bool Exist()

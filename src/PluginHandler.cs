@@ -171,6 +171,7 @@ namespace talnoNor
 
                 uninstallProcess.Start();
                 uninstallProcess.WaitForExit();
+                uninstallProcess.Dispose();
 
             } catch (Exception ex)
             {
@@ -330,7 +331,7 @@ namespace talnoNor
                 timer = new Timer(100);
                 timer.Elapsed += (sender, e) =>
                 {
-                    SendMessageAfterDocClosed(message, socket, document, timer, cycle);
+                    SendMessageAfterDocClosed(message, socket, document, timer, cycle++);
                 };
                 timer.Start();
             }

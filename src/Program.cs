@@ -36,6 +36,7 @@ namespace talnoNor
         private PluginSocketServer _socketServer;
         private PluginHandler _pluginHandler;
         private PdfSignerForm _frmSplash;
+        private readonly object _signLock = new object();
 
         public MyApplicationContext()
         {
@@ -74,7 +75,10 @@ namespace talnoNor
             {
                 request.Canceled = true;
                 _frmSplash?.CloseSplash();
-                SignPdfSimPKI(socket, request);
+                lock (_signLock)
+                {
+                    SignPdfSimPKI(socket, request);
+                }
             }
             else if (request.Action == PluginAction.Export_Pdf_Sign)
             {
