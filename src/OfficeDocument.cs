@@ -149,11 +149,11 @@ namespace talnoNor
             {
                 // Returns 32 lowercase hex characters, or null if hashing fails.
                 HashAlgorithm hashAlgorithm = (HashAlgorithm)CryptoConfig.CreateFromName("MD5");
-                byte[] array = hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(input));
+                byte[] hash = hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(input));
                 StringBuilder stringBuilder = new StringBuilder();
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < hash.Length; i++)
                 {
-                    stringBuilder.Append(array[i].ToString("X2"));
+                    stringBuilder.Append(hash[i].ToString("X2"));
                 }
                 return stringBuilder.ToString().ToLower();
             }

@@ -26,8 +26,7 @@ namespace talnoNor
 
         public static string DocToPdfPath(string docPath)
         {
-            string pdfPath = Path.ChangeExtension(docPath, ".pdf");
-            return pdfPath;
+            return Path.ChangeExtension(docPath, ".pdf");
         }
 
         public static void WriteFile(string path, string base64)
@@ -53,7 +52,7 @@ namespace talnoNor
 
         private static string EncodeFileName(string fileName)
         {
-            return System.Text.RegularExpressions.Regex.Replace(fileName, "[" + System.Text.RegularExpressions.Regex.Escape(new string(System.IO.Path.GetInvalidFileNameChars())) + "]", " ");
+            return Regex.Replace(fileName, "[" + Regex.Escape(new string(Path.GetInvalidFileNameChars())) + "]", " ");
         }
 
     }
