@@ -32,7 +32,7 @@ namespace talnoNor.Tests
                 Assert.False(Directory.Exists(Path.Combine(Path.GetTempPath(), "solriVik", "export")));
 
                 JObject empty = client.Send(new { action = "EXPORT_PDF", fileId = "export", fileName, fileContent = "" });
-                Assert.Equal(4, (int)empty["code"]);
+                Assert.Equal(ResponseErrorCode.MissingParams, (int)empty["code"]);
             }
         }
 
@@ -44,7 +44,7 @@ namespace talnoNor.Tests
             using (Client client = new Client())
             {
                 client.Post(new { action = "DELETE_TMP_FOLDER", fileId = "open", fileName });
-                Assert.Equal(3, (int)client.Send(new { action = "OPEN_DOC", fileId = "open", fileName })["code"]);
+                Assert.Equal(ResponseErrorCode.NotFound, (int)client.Send(new { action = "OPEN_DOC", fileId = "open", fileName })["code"]);
 
                 client.Send(new { action = "WRITE_DOC", fileId = "open", fileName, fileContent = Client.Base64(content) });
                 JObject opened = client.Send(new { action = "OPEN_DOC", fileId = "open", fileName, isNotExportPDF = readOnly });

@@ -67,9 +67,9 @@ namespace talnoNor.Tests
                 JObject noNames = client.Send(new { action = "WRITE_DOC", fileContent = "YQ==" });
                 JObject text = client.Send(new { action = "WRITE_DOC", fileId = "write", fileName = "a.txt", fileContent = "YQ==" });
                 Assert.False((bool)noContent["success"]);
-                Assert.Equal(4, (int)noContent["code"]);
-                Assert.Equal(4, (int)noNames["code"]);
-                Assert.Equal(5, (int)text["code"]);
+                Assert.Equal(ResponseErrorCode.MissingParams, (int)noContent["code"]);
+                Assert.Equal(ResponseErrorCode.MissingParams, (int)noNames["code"]);
+                Assert.Equal(ResponseErrorCode.FileNotSupport, (int)text["code"]);
             }
         }
 
@@ -158,7 +158,7 @@ namespace talnoNor.Tests
             using (Client client = new Client())
             {
                 JObject reply = client.Send(new { action = "WORD_SIGNER_OPEN", fileId = "x", fileName = "a.docx" });
-                Assert.Equal(1, (int)reply["code"]);
+                Assert.Equal(ResponseErrorCode.Unknown, (int)reply["code"]);
                 Assert.Equal("ACTION_UNKOWN", (string)reply["data"]);
             }
         }

@@ -70,7 +70,7 @@ namespace talnoNor.Tests
                 PdfSignerForm form = SignerForm();
                 Assert.NotNull(form);
 
-                Assert.Equal(8, (int)client.Send(Open("b.pdf", Pdf, Signature()))["code"]);
+                Assert.Equal(ResponseErrorCode.FormSignPdfBusy, (int)client.Send(Open("b.pdf", Pdf, Signature()))["code"]);
 
                 form.Invoke(new Action(() =>
                 {
@@ -85,7 +85,7 @@ namespace talnoNor.Tests
 
                 client.Post(new { action = "PDF_SIGNER_CLOSE" });
                 JObject closed = client.Next();
-                Assert.Equal(6, (int)closed["code"]);
+                Assert.Equal(ResponseErrorCode.FormSignPdfClosed, (int)closed["code"]);
                 Assert.True(form.IsDisposed);
                 Assert.True(ProgramFixture.Eventually(() => !Directory.Exists(Path.Combine(Path.GetTempPath(), "solriVik", "sign"))));
             }
@@ -107,9 +107,9 @@ namespace talnoNor.Tests
         {
             using (Client client = new Client())
             {
-                Assert.Equal(5, (int)client.Send(Open("a.docx", Pdf, Signature()))["code"]);
-                Assert.Equal(4, (int)client.Send(Open("a.pdf", Pdf, null))["code"]);
-                Assert.Equal(7, (int)client.Send(Open("a.pdf", Client.Base64("not a pdf"), Signature()))["code"]);
+                Assert.Equal(ResponseErrorCode.FileNotSupport, (int)client.Send(Open("a.docx", Pdf, Signature()))["code"]);
+                Assert.Equal(ResponseErrorCode.MissingParams, (int)client.Send(Open("a.pdf", Pdf, null))["code"]);
+                Assert.Equal(ResponseErrorCode.FormSignPdfOpenFail, (int)client.Send(Open("a.pdf", Client.Base64("not a pdf"), Signature()))["code"]);
             }
         }
 
